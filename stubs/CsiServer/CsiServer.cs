@@ -246,24 +246,24 @@ namespace TestCsi.Stubs
                     else
                         PowerAll(on.Value);
                 }
-                else if (ZoneQueries.Contains(name) || ZoneChanges.Contains(name) || ZoneFlags.ContainsKey(name)
-                    || ZoneNumbers.ContainsKey(name))
+                else if (ZoneQueries.Contains(name))
+                {
+                    if (zones.Count == 0)
+                        return Error(replies, "no zone given");
+                    foreach (Zone zone in zones)
+                        replies.Add(Describe(name, zone));
+                    return false;
+                }
+                else if (ZoneChanges.Contains(name) || ZoneFlags.ContainsKey(name) || ZoneNumbers.ContainsKey(name))
                 {
                     if (zones.Count == 0)
                         return Error(replies, "no zone given");
                     foreach (Zone zone in zones)
                     {
-                        if (ZoneQueries.Contains(name))
-                        {
-                            replies.Add(Describe(name, zone));
-                            continue;
-                        }
                         string error = Change(name, tokens, source, zone, replies);
                         if (error != null)
                             return Error(replies, error);
                     }
-                    if (ZoneQueries.Contains(name))
-                        return false;
                 }
                 else if (!AcknowledgedOnly.Contains(name))
                 {
