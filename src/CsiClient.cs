@@ -115,18 +115,21 @@ namespace TestCsi
             var line = new StringBuilder();
             var buffer = new byte[1024];
             string reason = "connection closed by the server";
+            // The stream is kept, so a reader still running after a new Connect never reads the
+            // new one.
+            NetworkStream stream = _stream;
 
             try
             {
                 // The short timeout lets the loop re-check _closing and flush a partial line after
                 // half a second without data.
-                _stream.ReadTimeout = 500;
+                stream.ReadTimeout = 500;
                 while (!_closing)
                 {
                     int n;
                     try
                     {
-                        n = _stream.Read(buffer, 0, buffer.Length);
+                        n = stream.Read(buffer, 0, buffer.Length);
                     }
                     catch (IOException ioEx)
                     {
@@ -190,8 +193,8 @@ namespace TestCsi
             }
 
             // Disconnected is raised at most once, and only when the loss was not requested
-            // locally.
-            if (!_closing)
+            // locally and the connection is still the current one.
+            if (!_closing && stream == _stream)
             {
                 _closing = true;
                 var d = Disconnected;

@@ -98,6 +98,27 @@ namespace TestCsi.Tests
         }
 
         [Fact]
+        public void ConnectAgainKeepsTheNewConnectionAlive()
+        {
+            // An old reader that wakes after the new Connect must not take the new connection down;
+            // the reconnect is repeated because that wake-up order is up to the scheduler.
+            TcpClient latest = null;
+            for (int i = 0; i < 5; i++)
+            {
+                _client.Connect("127.0.0.1", ((IPEndPoint)_listener.LocalEndpoint).Port, 2000);
+                if (latest != null) latest.Dispose();
+                latest = _listener.AcceptTcpClient();
+            }
+            string reason;
+            Assert.False(_disconnects.TryTake(out reason, 1500), "Disconnected was raised: " + reason);
+            Assert.True(_client.IsConnected);
+            byte[] bytes = Encoding.ASCII.GetBytes("*OK\r");
+            latest.GetStream().Write(bytes, 0, bytes.Length);
+            Assert.Equal("*OK", NextMessage());
+            latest.Dispose();
+        }
+
+        [Fact]
         public void ConnectWhereNothingListensGivesAReadableError()
         {
             int port = TesterRun.FreePort();
