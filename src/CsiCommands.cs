@@ -126,6 +126,9 @@ namespace TestCsi
                         }
                         tokens.Add((group ? "ZGP" : "ZON") + n);
                     }
+                    // Input of separators alone, such as ",", names no zone.
+                    if (tokens.Count == 0)
+                        error = "Enter a zone number (use 1, 2 or g1).";
                     return tokens.Count > 0;
 
                 case ParamKind.Source:
