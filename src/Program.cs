@@ -509,7 +509,7 @@ namespace TestCsi
             string zone = Prompt("Zone to test (number, or g<n> for a group)", "1");
             // Exactly one zone token is required. When parsing succeeds but yields several tokens,
             // parseError is null and the fallback message is shown.
-            if (!CsiCommands.TryBuildTokens(new ParamSpec("Zone", ParamKind.Zone, null, null, false, null), zone, out zoneTokens, out parseError)
+            if (!CsiCommands.TryBuildTokens(new ParamSpec("Zone", ParamKind.Zone), zone, out zoneTokens, out parseError)
                 || zoneTokens.Count != 1)
             {
                 Out(parseError ?? "Enter exactly one zone.", ConsoleColor.Red);
@@ -549,7 +549,7 @@ namespace TestCsi
                 if (ok) passed++; else failed++;
                 string got = actual == null ? "no reply" : actual.Volume.ToString(CultureInfo.InvariantCulture);
                 Out("  " + (ok ? "PASS" : "FAIL") + "  " + description +
-                    ": expected " + expected + " (+/-" + (3) + "), got " + got, ok ? ConsoleColor.Green : ConsoleColor.Red);
+                    ": expected " + expected + " (+/-3), got " + got, ok ? ConsoleColor.Green : ConsoleColor.Red);
             };
 
             // 1. Set a few explicit values on the normalized scale and read each back.
