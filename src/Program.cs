@@ -421,8 +421,8 @@ namespace TestCsi
             };
 
             expect("VERSION", "*VERSION,");
-            int mark1 = SendCommand("SYSINFO");
-            string sysinfo = WaitFor(mark1, m => m.StartsWith("*SYSINFO,", StringComparison.Ordinal), 2000);
+            int sysinfoMark = SendCommand("SYSINFO");
+            string sysinfo = WaitFor(sysinfoMark, m => m.StartsWith("*SYSINFO,", StringComparison.Ordinal), 2000);
             int zones = 0, groups = 0, sources = 0;
             if (sysinfo != null)
             {
